@@ -28,6 +28,7 @@ namespace ListaWebApi
             services.AddSwaggerGen(c =>
             {
                 c.SwaggerDoc("v1", new OpenApiInfo { Title = "LISTA_PERSONAS", Description = "Un API web para mantener la Lista de Personas." , Version = "v1" });
+                c.CustomSchemaIds(type => type.FullName.Replace('+', '.'));
             });
         }
 

@@ -144,6 +144,17 @@ namespace ListaWebApi.Tests
         }
 
         [Fact]
+        public async Task Swagger()
+        {
+            var (estado, texto) = await Enviar(HttpMethod.Get, "/swagger/v1/swagger.json");
+
+            Assert.Equal(HttpStatusCode.OK, estado);
+            Assert.Equal(new[] { "/Personas", "/Personas/EliminarPersona", "/Personas/InsertarAlumno", "/Personas/InsertarDocente", "/Personas/ModificarAlumno", "/Personas/ModificarDocente" },
+                JsonDocument.Parse(texto).RootElement.GetProperty("paths").EnumerateObject().Select(p => p.Name).Order(StringComparer.Ordinal));
+            Assert.Equal(HttpStatusCode.OK, (await Enviar(HttpMethod.Get, "/swagger")).Item1);
+        }
+
+        [Fact]
         public async Task RutaDesconocida()
         {
             Assert.Equal((HttpStatusCode.NotFound, "Recurso no encontrado."), await Enviar(HttpMethod.Get, "/NoExiste"));
