@@ -9,7 +9,8 @@ if ! command -v pg_ctlcluster >/dev/null; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
 fi
-pg_ctlcluster 15 main status >/dev/null || pg_ctlcluster 15 main start
+# pg_isready asks the server itself: a pid file left by a killed server can make `status` say it runs.
+pg_isready -q || pg_ctlcluster 15 main start
 
 grep -q 'db\.lista\.example' /etc/hosts || echo '127.0.0.1 db.lista.example' >> /etc/hosts
 
