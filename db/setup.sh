@@ -10,7 +10,11 @@ if ! command -v pg_ctlcluster >/dev/null; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
 fi
 # pg_isready asks the server itself: a pid file left by a killed server can make `status` say it runs.
-pg_isready -q || pg_ctlcluster 15 main start
+# When nothing answers, the socket's lock file is stale too, even if the pid it names is not yet reaped.
+if ! pg_isready -q; then
+    rm -f /var/run/postgresql/.s.PGSQL.5432.lock
+    pg_ctlcluster 15 main start
+fi
 
 grep -q 'db\.lista\.example' /etc/hosts || echo '127.0.0.1 db.lista.example' >> /etc/hosts
 
