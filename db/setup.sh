@@ -9,8 +9,8 @@ if ! command -v pg_ctlcluster >/dev/null; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
 fi
-# pg_isready asks the server itself: a pid file left by a killed server can make `status` say it runs.
-# When nothing answers, the socket's lock file is stale too, even if the pid it names is not yet reaped.
+# Ask the server itself. When nothing answers, lock files left by a killed server are stale, even
+# when the pid they name is not yet reaped; pg_ctlcluster removes the pid file, this the socket's.
 if ! pg_isready -q; then
     rm -f /var/run/postgresql/.s.PGSQL.5432.lock
     pg_ctlcluster 15 main start
