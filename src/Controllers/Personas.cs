@@ -17,7 +17,7 @@ namespace ListaWebApi.Controllers
             {
                 string miliConexion = @"Server=db.lista.example;Port=5432;Database=lista;User Id=usuario;Password=<password>;";
                 
-                var connection = new NpgsqlConnection(miliConexion);
+                using var connection = new NpgsqlConnection(miliConexion);
                 connection.Open();
                 
                 string resp = $"{{\"personas\":[";
@@ -80,7 +80,7 @@ namespace ListaWebApi.Controllers
             {
                 string miliConexion = @"Server=db.lista.example;Port=5432;Database=lista;User Id=usuario;Password=<password>;";
 
-                var connection = new NpgsqlConnection(miliConexion);
+                using var connection = new NpgsqlConnection(miliConexion);
                 connection.Open();
 
                 string commText = "DELETE FROM alumnos WHERE id = @id";
@@ -125,7 +125,7 @@ namespace ListaWebApi.Controllers
             {
                 string miliConexion = @"Server=db.lista.example;Port=5432;Database=lista;User Id=usuario;Password=<password>;";
 
-                var connection = new NpgsqlConnection(miliConexion);
+                using var connection = new NpgsqlConnection(miliConexion);
                 connection.Open();
 
                 string commText = "INSERT INTO alumnos (dni, apellido, nombre, \"cursoLetra\", \"cursoNumero\") VALUES (@dni, @apellido, @nombre, @cursoLetra, @cursoNumero) RETURNING id";
@@ -172,7 +172,7 @@ namespace ListaWebApi.Controllers
             {
                 string miliConexion = @"Server=db.lista.example;Port=5432;Database=lista;User Id=usuario;Password=<password>;";
 
-                var connection = new NpgsqlConnection(miliConexion);
+                using var connection = new NpgsqlConnection(miliConexion);
                 connection.Open();
 
                 string commText = "UPDATE alumnos SET dni = @dni, apellido = @apellido, nombre = @nombre, \"cursoLetra\" = @cursoLetra, \"cursoNumero\" = @cursoNumero WHERE id = @id";
@@ -220,7 +220,7 @@ namespace ListaWebApi.Controllers
             {
                 string miliConexion = @"Server=db.lista.example;Port=5432;Database=lista;User Id=usuario;Password=<password>;";
 
-                var connection = new NpgsqlConnection(miliConexion);
+                using var connection = new NpgsqlConnection(miliConexion);
                 connection.Open();
 
                 string commText = "INSERT INTO docentes (dni, apellido, nombre, materia, \"año\") VALUES (@dni, @apellido, @nombre, @materia, @anio) RETURNING id";
@@ -267,7 +267,7 @@ namespace ListaWebApi.Controllers
             {
                 string miliConexion = @"Server=db.lista.example;Port=5432;Database=lista;User Id=usuario;Password=<password>;";
 
-                var connection = new NpgsqlConnection(miliConexion);
+                using var connection = new NpgsqlConnection(miliConexion);
                 connection.Open();
 
                 string commText = "UPDATE docentes SET dni = @dni, apellido = @apellido, nombre = @nombre, materia = @materia, \"año\" = @anio WHERE id = @id";
